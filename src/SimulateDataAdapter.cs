@@ -169,7 +169,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
         /// <returns>MixingModes</returns>
         public MixingMode[] GetSupportedMixingModes()
         {
-            MixingMode[] modes = { MixingMode.Normal, MixingMode.Low, MixingMode.High };
+            MixingMode[] modes = { MixingMode.Normal, MixingMode.LowSide, MixingMode.HighSide };
             return modes;
         }
 
