@@ -493,9 +493,9 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 _elapseTime += _getDataStopWatch.ElapsedMilliseconds;
                 _elapseTicks += _getDataStopWatch.ElapsedTicks;
                 // Timing statistics are written to the trace once per sweep, when the count
-                // reaches the last segment index, and then reset. The count is incremented after
-                // this check, so the first sweep's report covers one read fewer than later ones.
-                if (_getDataCount >= _segments.Count() - 1)
+                // reaches the number of segments, and then reset.
+                _getDataCount += 1;
+                if (_getDataCount >= _segments.Count())
                 {
                     Trace.WriteLine("GetData=>  Time/Get(ms)=" + 1000.0 * Convert.ToDouble(_elapseTicks) / Convert.ToDouble(Stopwatch.Frequency) / _getDataCount
                         + ", Count=" + _getDataCount
@@ -509,7 +509,6 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                     _elapseTime = 0;
                     _elapseTicks = 0;
                 }
-                _getDataCount += 1;
                 _getDataStopWatch.Reset();
 
                 return true;
@@ -1141,8 +1140,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
             var src = MyGate.Source;
             var pxiSrc = MyGate.PxiSource;
 
-            // The gate is routed using the sweep trigger's slope, not a gate slope.
-            SetTriggerSource(coerce, ref src, ref pxiSrc, Trigger.Slope, MyGate.Level);
+            SetTriggerSource(coerce, ref src, ref pxiSrc, MyGate.Slope, MyGate.Level);
 
             MyGate.Source = src;
             MyGate.PxiSource = pxiSrc;
@@ -1329,9 +1327,9 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                     {
                         if (coerce)
                         {
-                            // When coercing, a non-Time style becomes Samples. SetTriggerHoldoff,
-                            // however, throws for any style other than Time on these sources.
-                            holdoffStyle = HoldoffStyle.Samples;
+                            // When coercing, a non-Time style becomes Time, the only style that
+                            // SetTriggerHoldoff accepts on these sources.
+                            holdoffStyle = HoldoffStyle.Time;
                         }
                     }
                     break;
