@@ -23,7 +23,13 @@ namespace Tests
 
         static CannonDataAdapter Start(ReceiverModule driver, params SteppedSpectrumSegmentInfo[] segments)
         {
+            return Start(driver, adapter => { }, segments);
+        }
+
+        static CannonDataAdapter Start(ReceiverModule driver, Action<CannonDataAdapter> configure, params SteppedSpectrumSegmentInfo[] segments)
+        {
             var adapter = (CannonDataAdapter)AdaptorFactory.Create(driver, false);
+            configure(adapter);
             adapter.Validate(segments, true);
             adapter.Apply();
             adapter.Start();
@@ -41,12 +47,11 @@ namespace Tests
         static bool ListInUse(Action<CannonDataAdapter, ReceiverModule> configure, params SteppedSpectrumSegmentInfo[] segments)
         {
             var driver = new ReceiverModule();
-            var adapter = (CannonDataAdapter)AdaptorFactory.Create(driver, false);
-            adapter.SweepMode = SweepMode.List;
-            configure(adapter, driver);
-            adapter.Validate(segments, true);
-            adapter.Apply();
-            adapter.Start();
+            var adapter = Start(driver, list =>
+            {
+                list.SweepMode = SweepMode.List;
+                configure(list, driver);
+            }, segments);
             try
             {
                 Read(adapter, 0);
@@ -127,12 +132,11 @@ namespace Tests
         public void Read_TerminatedInputOverloadAndCancel()
         {
             var driver = new ReceiverModule { InputAmplitude = 2.0 };
-            var adapter = (CannonDataAdapter)AdaptorFactory.Create(driver, false);
-            adapter.Gate.Enabled = true;
-            adapter.Gate.Source = TriggerSource.FrontPanelTriggerIn;
-            adapter.Validate(new[] { Segment(1e9, terminate: true), Segment(1.01e9) }, true);
-            adapter.Apply();
-            adapter.Start();
+            var adapter = Start(driver, gated =>
+            {
+                gated.Gate.Enabled = true;
+                gated.Gate.Source = TriggerSource.FrontPanelTriggerIn;
+            }, Segment(1e9, terminate: true), Segment(1.01e9));
 
             Read(adapter, 0);
             Assert.False(driver.RFIO.PortInEnabled);
@@ -153,13 +157,7 @@ namespace Tests
             Trace.Listeners.Add(listener);
             try
             {
-                var driver = new ReceiverModule();
-                var adapter = (CannonDataAdapter)AdaptorFactory.Create(driver, false);
-                adapter.EnableLogSegmentInfo = true;
-                adapter.Validate(new[] { Segment(1e9) }, true);
-                adapter.Apply();
-                adapter.Start();
-                Read(adapter, 0);
+                Read(Start(new ReceiverModule(), logged => logged.EnableLogSegmentInfo = true, Segment(1e9)), 0);
                 listener.Flush();
             }
             finally
