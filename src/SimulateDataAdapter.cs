@@ -659,7 +659,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 pf = pData;
                 for (i = 0; i < ((2 * points) + 0); i++)
                 {
-                    *pf++ = fNoiseAmplitude * ((Int64)Int32.MaxValue - (Int64)(2 * this._simulateRand.Next(0, Int32.MaxValue))) / 2147483648.0f;
+                    *pf++ = fNoiseAmplitude * ((Int64)Int32.MaxValue - 2 * (Int64)this._simulateRand.Next(0, Int32.MaxValue)) / 2147483648.0f;
                 }
 
                 // Feedthru for a zooming IF
@@ -745,7 +745,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 pf = pData;
                 for (i = 0; i < points; i++)
                 {
-                    *pf++ = fNoiseAmplitude * ((Int64)Int32.MaxValue - (Int64)(2 * this._simulateRand.Next())) / 2147483648.0f;
+                    *pf++ = fNoiseAmplitude * ((Int64)Int32.MaxValue - 2 * (Int64)this._simulateRand.Next()) / 2147483648.0f;
                 }
 
                 // DC-coupled apply dc offset

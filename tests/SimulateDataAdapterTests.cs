@@ -52,6 +52,8 @@ namespace Tests
             Assert.All(read, data => Assert.True(data.IsDataReady && data.Data.Length == 2 * Samples));
             Assert.InRange(Rms(read[0]), 0.095, 0.105);
             Assert.InRange(Rms(read[1]), 1e-6, 1e-3);
+            // The noise is centred on zero: its mean is small beside its RMS.
+            Assert.InRange(Math.Abs(((float[])read[1].Data).Average(v => (double)v)), 0, Rms(read[1]) / 5);
         }
 
         [Fact]
