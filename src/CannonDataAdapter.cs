@@ -127,8 +127,8 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
         public double MinCenterFrequency(MixingMode mixingMode)
         {
             double minFrequency = 0;
-            double Maxfrequency = 0;
-            _driver.FrequencyLimits(ConvertToCannonConversionMode(mixingMode), out minFrequency, out Maxfrequency);
+            double maxFrequency = 0;
+            _driver.FrequencyLimits(ConvertToCannonConversionMode(mixingMode), out minFrequency, out maxFrequency);
             return minFrequency;
         }
 
@@ -140,9 +140,9 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
         public double MaxCenterFrequency(MixingMode mixingMode)
         {
             double minFrequency = 0;
-            double Maxfrequency = 0;
-            _driver.FrequencyLimits(ConvertToCannonConversionMode(mixingMode), out minFrequency, out Maxfrequency);
-            return Maxfrequency;
+            double maxFrequency = 0;
+            _driver.FrequencyLimits(ConvertToCannonConversionMode(mixingMode), out minFrequency, out maxFrequency);
+            return maxFrequency;
         }
 
 
@@ -595,7 +595,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 return false;
             }
 
-            if (!WaidDon0(cancellationToken, timeoutMilliseconds))
+            if (!WaitForDone(cancellationToken, timeoutMilliseconds))
             {
                 data.IsDataReady = false;
                 return false;
@@ -735,7 +735,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
         /// <param name="cancellationToken"></param>
         /// <param name="timeoutMilliseconds"></param>
         /// <returns></returns>
-        public bool WaidDon0(CancellationToken cancellationToken, int timeoutMilliseconds)
+        public bool WaitForDone(CancellationToken cancellationToken, int timeoutMilliseconds)
         {
             if (cancellationToken.IsCancellationRequested)
                 return false;
@@ -973,7 +973,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
             }
         }
 
-        void SetTriggerSource(bool coerce, ref TriggerSource source, ref PxiTrigger pxiSource, TriggerSlope slope, double trigerLevel)
+        void SetTriggerSource(bool coerce, ref TriggerSource source, ref PxiTrigger pxiSource, TriggerSlope slope, double triggerLevel)
         {
             switch (source)
             {
@@ -988,7 +988,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                     _driver.Digitizer.Channels[0].TriggerSource = Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer.TriggerSources.FrontPanelTriggerIn;
                     break;
                 case TriggerSource.BasebandGeneratorTrigger:
-                    RouteTrigInSignalFromBBG(slope == TriggerSlope.Positive ? true : false, trigerLevel);
+                    RouteTrigInSignalFromBBG(slope == TriggerSlope.Positive ? true : false, triggerLevel);
                     break;
                 case TriggerSource.PxiTrigger:
                     var t2 = _driver.Triggers[2];
@@ -1005,11 +1005,11 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                     _driver.Digitizer.Channels[0].TriggerSource = Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer.TriggerSources.SystemTriggerBus2;
                     _driver.DownConverter.UseRfTrigger = true;
                     _driver.DownConverter.RfTriggerEnable = true;
-                    var t0 = _driver.Triggers[2];
-                    t0.Direction = Agilent.ModularInstruments.Trigger.TriggerDirection.Output;
-                    t0.OutputPortSource = Agilent.ModularInstruments.Trigger.TriggerSource.InternalRfBurstEvent;
-                    t0.Mode = Agilent.ModularInstruments.Trigger.TriggerMode.Edge;
-                    t0.Enabled = true;
+                    var rfTrigger = _driver.Triggers[2];
+                    rfTrigger.Direction = Agilent.ModularInstruments.Trigger.TriggerDirection.Output;
+                    rfTrigger.OutputPortSource = Agilent.ModularInstruments.Trigger.TriggerSource.InternalRfBurstEvent;
+                    rfTrigger.Mode = Agilent.ModularInstruments.Trigger.TriggerMode.Edge;
+                    rfTrigger.Enabled = true;
 
                     break;
                 case TriggerSource.Level:
