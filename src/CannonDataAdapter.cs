@@ -155,11 +155,9 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 double maxSampleRateLimit = 0;
 
                 _driver.IQAcquisition.SampleRateLimits(out minSampleRateLimit, out maxSampleRateLimit);
-                // The lower sample rate limit never falls below 1 Hz.
-                minSampleRateLimit = minSampleRateLimit < _minimumSampleRate ? _minimumSampleRate : minSampleRateLimit;
 
 
-                if ((IFDither))
+                if (IFDither)
                 {
                     // Dithering is refused when the largest offset exceeds a quarter of the IF
                     // bandwidth. Without this check, subtracting twice the offset could leave less
@@ -198,7 +196,6 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 double maxSampleRateLimit;
 
                 _driver.IQAcquisition.SampleRateLimits(out minSampleRateLimit, out maxSampleRateLimit);
-                minSampleRateLimit = minSampleRateLimit < _minimumSampleRate ? _minimumSampleRate : minSampleRateLimit;
 
                 return Math.Min(maxSampleRateLimit, sampleRate);
             }
@@ -497,9 +494,9 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 _getDataCount += 1;
                 if (_getDataCount >= _segments.Count())
                 {
-                    Trace.WriteLine("GetData=>  Time/Get(ms)=" + 1000.0 * Convert.ToDouble(_elapseTicks) / Convert.ToDouble(Stopwatch.Frequency) / _getDataCount
+                    Trace.WriteLine("GetData=>  Time/Get(ms)=" + 1000.0 * _elapseTicks / Stopwatch.Frequency / _getDataCount
                         + ", Count=" + _getDataCount
-                        + ", AvgPointsPerGet=" + (double)_getDataPoints / (double)_getDataCount
+                        + ", AvgPointsPerGet=" + (double)_getDataPoints / _getDataCount
                         + ", TotalPoints=" + _getDataPoints);
 
                     _getDataCount = 0;
@@ -548,9 +545,9 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 _driver.ConversionMode = ConvertToCannonConversionMode(seg.MixingMode);
                 // Image protection is turned on only at or above 5.64e9 Hz, and only when the
                 // down-converter is not already in rejection mode.
-                _driver.ImageProtectionEnabled = (_driver.DownConverter.Rejection == false && seg.CenterFrequency >= 5640000000.0) ? true : false;
+                _driver.ImageProtectionEnabled = _driver.DownConverter.Rejection == false && seg.CenterFrequency >= 5640000000.0;
                 _driver.BasebandFrequencyOffset = -IFFrequencyOffset;
-                _driver.RFIO.PortInEnabled = seg.TerminateInput ? false : true;
+                _driver.RFIO.PortInEnabled = !seg.TerminateInput;
                 if (Trigger.Source == TriggerSource.RfBurst)
                 {
                     UpdateRFBurstTrigger(Trigger.Level);
@@ -860,11 +857,10 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
 
         internal void MeasInitialize()
         {
-            var oSR = OversampleRatio;
             // Each segment's sample rate is divided by the oversample ratio to give its bandwidth.
             // Worked example: a largest segment rate of 50e6 gives 50e6 / 1.25 = 40e6. This method
             // needs Validate to have stored _segments first, and it throws if that list is empty.
-            _maxBandwidthInSegments = _segments.Max(seg => seg.SampleRate) / oSR;
+            _maxBandwidthInSegments = _segments.Max(seg => seg.SampleRate) / OversampleRatio;
             var anyDiffCenFreq = _segments.Any(seg => seg.CenterFrequency != _segments[0].CenterFrequency);
             double maxBandwidth = MaxBandwidth;
             if (maxBandwidth < _maxBandwidthInSegments)
@@ -988,7 +984,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                     _driver.Digitizer.Channels[0].TriggerSource = Agilent.ObtPhysics.ModuleDriver.TRxModule.Boards.Digitizer.TriggerSources.FrontPanelTriggerIn;
                     break;
                 case TriggerSource.BasebandGeneratorTrigger:
-                    RouteTrigInSignalFromBBG(slope == TriggerSlope.Positive ? true : false, triggerLevel);
+                    RouteTrigInSignalFromBBG(slope == TriggerSlope.Positive, triggerLevel);
                     break;
                 case TriggerSource.PxiTrigger:
                     var t2 = _driver.Triggers[2];

@@ -159,8 +159,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
         /// <returns>Types</returns>
         public Type[] GetSupportedDataElementTypes()
         {
-            Type[] types = { typeof(float) };
-            return types;
+            return new[] { typeof(float) };
         }
 
         /// <summary>
@@ -169,8 +168,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
         /// <returns>MixingModes</returns>
         public MixingMode[] GetSupportedMixingModes()
         {
-            MixingMode[] modes = { MixingMode.Normal, MixingMode.LowSide, MixingMode.HighSide };
-            return modes;
+            return new[] { MixingMode.Normal, MixingMode.LowSide, MixingMode.HighSide };
         }
 
         /// <summary>
@@ -208,7 +206,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
         /// <returns>The maximum samples per segment as a long.</returns>
         public long MaxSamplesPerSegment(Type dataElementType)
         {
-            return Convert.ToInt64(_limits.MaxSamplesPerSegment);
+            return _limits.MaxSamplesPerSegment;
         }
 
         /// <summary>
@@ -366,7 +364,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 int actualPoints = Math.Min(nPoints - iPoints, MAX_SAMPLES_PER_READ);
                 // Phases are reset only at the start of segment 0, so tones run continuously
                 // through the later segments of a sweep.
-                bool resetPhase = ((data.SegmentIndex == 0 && iPoints == 0) ? true : false);
+                bool resetPhase = data.SegmentIndex == 0 && iPoints == 0;
 
                 if (this.DataElementType == typeof(float))
                 {
@@ -657,9 +655,9 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 float fNoiseAmplitude = (float)(noiseDensity * Math.Sqrt(minSpan) * 1.7320508075688772 * 0.7071067811865476 / 2.0);
 
                 pf = pData;
-                for (i = 0; i < ((2 * points) + 0); i++)
+                for (i = 0; i < 2 * points; i++)
                 {
-                    *pf++ = fNoiseAmplitude * ((Int64)Int32.MaxValue - 2 * (Int64)this._simulateRand.Next(0, Int32.MaxValue)) / 2147483648.0f;
+                    *pf++ = fNoiseAmplitude * (Int32.MaxValue - 2 * (Int64)this._simulateRand.Next(0, Int32.MaxValue)) / 2147483648.0f;
                 }
 
                 // Feedthru for a zooming IF
@@ -745,7 +743,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                 pf = pData;
                 for (i = 0; i < points; i++)
                 {
-                    *pf++ = fNoiseAmplitude * ((Int64)Int32.MaxValue - 2 * (Int64)this._simulateRand.Next()) / 2147483648.0f;
+                    *pf++ = fNoiseAmplitude * (Int32.MaxValue - 2 * (Int64)this._simulateRand.Next()) / 2147483648.0f;
                 }
 
                 // DC-coupled apply dc offset
