@@ -694,7 +694,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                             }
                             else
                             {
-                                this._signalPhases[t] = (2.0 * Math.PI * this._simulateRand.Next()) / 2147483647.0;
+                                this._signalPhases[t] = (2.0 * Math.PI * this._simulateRand.Next()) / Int32.MaxValue;
                             }
                         }
 
@@ -720,7 +720,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                             }
                             else
                             {
-                                this._signalPhases[t] = (2.0 * Math.PI * this._simulateRand.Next()) / 2147483647.0;
+                                this._signalPhases[t] = (2.0 * Math.PI * this._simulateRand.Next()) / Int32.MaxValue;
                             }
                         }
 
@@ -781,7 +781,7 @@ namespace Keysight.ObtPhysics.ModuleDriver.TRxModule.PseAdapter
                             }
                             else
                             {
-                                this._signalPhases[t] = (2.0 * Math.PI * this._simulateRand.Next()) / 2147483647.0;
+                                this._signalPhases[t] = (2.0 * Math.PI * this._simulateRand.Next()) / Int32.MaxValue;
                             }
                         }
 
